@@ -26,7 +26,7 @@ namespace SimHubHost
                 return 2;
             }
             var pm = new PluginManager();
-            var plugins = new List<IDataPlugin> { new LanreTia.SimHubTiming.DrabetiaTiming() };
+            var plugins = new List<IDataPlugin> { new LanreTia.SimHubTiming.DrabetiaTiming(), new LanreTia.SimHubThreshold.ThresholdCoach() };
             foreach (var p in plugins) { p.PluginManager = pm; p.Init(pm); }
 
             var frames = double.TryParse(args[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double seconds)

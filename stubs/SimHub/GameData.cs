@@ -28,6 +28,16 @@ namespace GameReaderCommon
         public string TrackName { get; set; }
         public TimeSpan BestLapTime { get; set; }
         public TimeSpan LastLapTime { get; set; }
+        public string CarModel { get; set; }
+        /// <summary>Metres.</summary>
+        public double TrackLength { get; set; }
+        /// <summary>The player's lap position, 0..1.</summary>
+        public double TrackPositionPercent { get; set; }
+        /// <summary>Pedals 0..100.</summary>
+        public double Brake { get; set; }
+        public double Throttle { get; set; }
+        public double SpeedKmh { get; set; }
+        public bool IsInPitLane { get; set; }
     }
 
     public class Opponent
