@@ -20,12 +20,16 @@ namespace LanreTia.Tests
         public readonly T Plugin = new T();
         GameData _last;
 
-        public Host(Action<string> before = null)
+        /// <summary>settingsJson, when given, is the plugin's saved GeneralSettings; before runs ahead of Init.</summary>
+        public Host(string settingsJson = null, Action before = null)
         {
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Dir, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Dir, "data"));
             Pm = new PluginManager { SettingsFolder = Path.Combine(Dir, "PluginsData") };
-            before?.Invoke(Pm.SettingsFolder);
+            Directory.CreateDirectory(Pm.SettingsFolder);
+            if (settingsJson != null)
+                File.WriteAllText(Path.Combine(Pm.SettingsFolder, typeof(T).Name + ".GeneralSettings.json"), settingsJson);
+            before?.Invoke();
             Plugin.PluginManager = Pm;
             Plugin.Init(Pm);
         }

@@ -11,16 +11,6 @@ namespace LanreTia.Tests
 {
     public class ThresholdPluginTests
     {
-        static Host<ThresholdCoach> Start(string settingsJson = null)
-        {
-            return new Host<ThresholdCoach>(dir =>
-            {
-                if (settingsJson == null) return;
-                Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "ThresholdCoach.GeneralSettings.json"), settingsJson);
-            });
-        }
-
         /// <summary>Laps of a synthetic driver, fed as the plugin feeds CoachHub.Tick.</summary>
         static void Drive(Host<ThresholdCoach> h, int laps)
         {
@@ -32,7 +22,7 @@ namespace LanreTia.Tests
         [Fact]
         public void InitReadsSettingsAndAttachesEveryProperty()
         {
-            var h = Start("{\"FastEnabled\":false,\"Coach\":{\"BrakeOnPct\":12}}");
+            var h = new Host<ThresholdCoach>("{\"FastEnabled\":false,\"Coach\":{\"BrakeOnPct\":12}}");
             Assert.False(h.Plugin.Hub.Settings.FastEnabled);
             Assert.Equal(12, h.Plugin.Hub.Live.S.BrakeOnPct);
             Assert.Equal(PropertyTable.Build(h.Plugin.Hub).Count, h.Pm.PropertyNames.Count());
@@ -47,7 +37,7 @@ namespace LanreTia.Tests
         [Fact]
         public void GameDataReachesTheCoach()
         {
-            var h = Start();
+            var h = new Host<ThresholdCoach>();
             var data = new StatusDataBase { CarModel = "F4", TrackName = "Synth Ring", TrackLength = 3200, TrackPositionPercent = 0.5, Brake = 55, SpeedKmh = 120 };
             h.Send(new GameData { GameRunning = true, GameName = "AssettoCorsa", NewData = data });
             System.Threading.Thread.Sleep(120);
@@ -62,7 +52,7 @@ namespace LanreTia.Tests
         [Fact]
         public void BrakeZonesAreJudgedLapByLapInTheFreeVersion()
         {
-            var h = Start();
+            var h = new Host<ThresholdCoach>();
             Drive(h, 3);
             Assert.Equal("F4 · Synth Ring · 2 clean laps", h["Header"]);
             Assert.Equal(2, h["ValidLaps"]);
@@ -86,12 +76,12 @@ namespace LanreTia.Tests
         [Fact]
         public void LicenceKeyIsCheckedAndTheReasonShown()
         {
-            var h = Start();
+            var h = new Host<ThresholdCoach>();
             Assert.Equal("No licence key (free version)", h.Plugin.Hub.License.Display);
             Assert.Equal("Free version · best-lap comparison needs a licence", h["LicenseText"]);
             Assert.Equal(false, h["Pro"]);
 
-            h = Start("{\"LicenseKey\":\"ABCD-1234\"}");
+            h = new Host<ThresholdCoach>("{\"LicenseKey\":\"ABCD-1234\"}");
             Assert.Equal("Not a LanreTia key", h.Plugin.Hub.License.Reason);
             h.Plugin.Hub.Settings.LicenseKey = "CWR1.e30.x";
             h.Plugin.Hub.CheckLicense();
@@ -103,7 +93,7 @@ namespace LanreTia.Tests
         [Fact]
         public void DemoFillsEveryPanel()
         {
-            var h = Start("{\"DemoMode\":true}");
+            var h = new Host<ThresholdCoach>("{\"DemoMode\":true}");
             long ticks = h.Plugin.Hub.Ticks;
             h.Send(new GameData());
             Assert.Equal(ticks + 1, h.Plugin.Hub.Ticks);
@@ -120,7 +110,7 @@ namespace LanreTia.Tests
         [Fact]
         public void VsFastestTakesTheFastestCleanLapInYourClass()
         {
-            var h = Start();
+            var h = new Host<ThresholdCoach>();
             var world = new FastWorld(NetSim.TestModels()[0], 3);
             var session = new IRacingSessionData
             {

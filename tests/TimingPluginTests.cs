@@ -12,17 +12,6 @@ namespace LanreTia.Tests
 {
     public class TimingPluginTests
     {
-        static Host<DrabetiaTiming> Start(string settingsJson = null, Action<string> before = null)
-        {
-            return new Host<DrabetiaTiming>(dir =>
-            {
-                before?.Invoke(dir);
-                if (settingsJson == null) return;
-                Directory.CreateDirectory(dir);
-                File.WriteAllText(Path.Combine(dir, "DrabetiaTiming.GeneralSettings.json"), settingsJson);
-            });
-        }
-
         /// <summary>Leader, a class-2 car ahead, you, and a car behind, 0.25 s apart for 130 s.</summary>
         static void Race(Host<DrabetiaTiming> h, bool behindInPits = false)
         {
@@ -36,7 +25,7 @@ namespace LanreTia.Tests
         [Fact]
         public void InitReadsSettingsAttachesPropertiesAndStartsTheTrial()
         {
-            var h = Start("{\"Timing\":{\"Mode\":\"relative\",\"ShowLeader\":false}}");
+            var h = new Host<DrabetiaTiming>("{\"Timing\":{\"Mode\":\"relative\",\"ShowLeader\":false}}");
             Assert.Equal("relative", h.Plugin.Hub.Settings.Mode);
             Assert.False(h.Plugin.Hub.Settings.ShowLeader);
             Assert.Equal(326, h.Pm.PropertyNames.Count());
@@ -51,7 +40,7 @@ namespace LanreTia.Tests
         [Fact]
         public void LiveTimingFillsTheFourRows()
         {
-            var h = Start();
+            var h = new Host<DrabetiaTiming>();
             Race(h, behindInPits: true);
             Assert.Equal(true, h["Connected"]);
             Assert.Equal("Test Ring · Race · Position", h["Title"]);
@@ -85,7 +74,7 @@ namespace LanreTia.Tests
         [Fact]
         public void SameClassAndRelativeSettingsChooseOtherRows()
         {
-            var h = Start("{\"Timing\":{\"Mode\":\"relative\",\"SameClassOnly\":true,\"ShowBehind\":false}}");
+            var h = new Host<DrabetiaTiming>("{\"Timing\":{\"Mode\":\"relative\",\"SameClassOnly\":true,\"ShowBehind\":false}}");
             Race(h);
             Assert.Equal("Test Ring · Race · Relative · class", h["Title"]);
             Assert.Equal(2, h["RowCount"]);
@@ -100,7 +89,7 @@ namespace LanreTia.Tests
         [Fact]
         public void FallsBackToTheHostsOpponentList()
         {
-            var h = Start();
+            var h = new Host<DrabetiaTiming>();
             var opponents = new[] { "Ann Leader", "Me Myself", "Bo Behind" }.Select((n, i) => new Opponent
             {
                 Id = n, Name = n, CarNumber = (10 + i).ToString(), CarClassID = "1", IsPlayer = i == 1, Position = i + 1,
@@ -124,7 +113,7 @@ namespace LanreTia.Tests
         [Fact]
         public void StatusLinesAndAStaleViewReadAsDisconnected()
         {
-            var h = Start();
+            var h = new Host<DrabetiaTiming>();
             h.Send(new GameData());
             Assert.Equal("Waiting for iRacing...", h.Plugin.SourceState);
             h.Send(new GameData { GameRunning = true, GameName = "AssettoCorsa", NewData = new StatusDataBase() });
@@ -144,7 +133,7 @@ namespace LanreTia.Tests
         [Fact]
         public void DemoRaceRunsWithoutAGame()
         {
-            var h = Start("{\"DemoMode\":true}");
+            var h = new Host<DrabetiaTiming>("{\"DemoMode\":true}");
             Thread.Sleep(200);
             h.Send(new GameData());
             Assert.Equal(true, h["DemoMode"]);
@@ -162,7 +151,7 @@ namespace LanreTia.Tests
         [Fact]
         public void EndedTrialStopsLiveTimingButNotTheDemo()
         {
-            var h = Start(null, dir =>
+            var h = new Host<DrabetiaTiming>(null, () =>
             {
                 double longAgo = (DateTime.UtcNow - new DateTime(1970, 1, 1)).TotalSeconds - 25 * 3600;
                 new CwrLicence(5, "SimHub Pro Dash Set", "SimHubProDashSet", "", "", clock: () => longAgo).Status();
