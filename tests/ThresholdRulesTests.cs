@@ -38,6 +38,11 @@ namespace LanreTia.Tests
             Assert.InRange(z.ReleaseS, 0.39, 0.41);
             Assert.Equal(0.2251, z.EndPct, 4);
             Assert.Equal("OVER-PEAK", z.Verdict);
+            Assert.Equal("Z1", e.View.TraceLabel);   // the recap of the zone just closed
+
+            e.ResetSession();                          // the next session's clock starts again at 0
+            for (int i = 0; i < 20; i++) e.Feed(new Sample { T = i * 0.01, Pct = 0.5, SpeedKmh = 100 });
+            Assert.Null(e.View.LastZone);
 
             e = Run(0.2, 3, t => Hard(t) * 0.2, t => t > 2.5 ? 50 : 0, t => 150);
             Assert.Null(e.LastZone);      // a 20 % brush is not a zone
@@ -102,6 +107,15 @@ namespace LanreTia.Tests
 
             tr = Track(f => { f.LastLapS = null; return f; });
             Assert.Equal(1, tr.RefCar);                 // no channel: the recorded time stands
+
+            // A new reference mid-lap: the live lap is compared against the new corners only.
+            var world = new FastWorld(NetSim.TestModels()[0], 3);
+            tr = new FastestTracker();
+            while (world.You.Lap < 3)
+            {
+                tr.Feed(world.Step60());
+                Assert.All(tr.ThisLap, r => Assert.Same(tr.Corners[r.Corner].Ref, r.Ref));
+            }
         }
 
         [Fact]
@@ -173,6 +187,13 @@ namespace LanreTia.Tests
             Assert.InRange(next.BrakeDeltaM, -30, 30);
             Assert.Equal(next.You.MinKmh - next.Ref.MinKmh, next.MinDeltaKmh, 6);
             Assert.True(CornerMath.Quality(Lap(1)) > FastestTracker.ReliableQuality);
+
+            // A 36 km/h drop at 1 m/s² has no brake point, so it is no corner.
+            var gentle = new PosTrace(1000, 2000);
+            double t = 0;
+            for (int k = 0; k < 1000; k++) { gentle.T[k] = t; t += 2 / Math.Sqrt(2500 - 2 * Math.Max(0, 450 - Math.Abs(k * 2 + 1 - 950))); }
+            gentle.LapTimeS = t;
+            Assert.Empty(CornerMath.Find(Profile.From(gentle)));
         }
 
         [Fact]

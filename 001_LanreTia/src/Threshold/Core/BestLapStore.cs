@@ -53,9 +53,9 @@ namespace LanreTia.Threshold.Core
                 string path = PathFor(f.Car, f.Track);
                 string tmp = path + ".tmp";
                 File.WriteAllText(tmp, JsonConvert.SerializeObject(f));
-                // File.Move throws if the destination exists, so the old file is removed first.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                // File.Move throws if the destination exists, so an old file is replaced in one step.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
                 return true;
             }
             catch (Exception e)

@@ -99,6 +99,7 @@ namespace LanreTia.Threshold.Core
             Last = null;
             SessionBest = null;
             LastZone = null;
+            _lastViewT = double.NegativeInfinity;
             LapsCompleted = 0;
             ValidLaps = 0;
         }
@@ -495,7 +496,7 @@ namespace LanreTia.Threshold.Core
             {
                 centre = setFor.StartPct;
                 matched = MatchRef(setFor.StartPct);
-                v.TraceLabel = (object)setFor == _z ? (v.ActiveLabel ?? "") : Label(setFor);
+                v.TraceLabel = v.Active && (object)setFor == _z ? (v.ActiveLabel ?? "") : Label(setFor);
             }
             else if (v.HasBest && Best.Zones.Count > 0)
             {

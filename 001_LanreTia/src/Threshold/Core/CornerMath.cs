@@ -76,6 +76,8 @@ namespace LanreTia.Threshold.Core
                 // A first pass with no window, used only to find the brake onset that the window
                 // is placed from.
                 var m = Measure(r, c.MinK, c.PeakK, NoWin, NoWin, NoWin);
+                // Without a brake point there was no real braking, so there is no window to place.
+                if (double.IsNaN(m.BrakeM)) { uniq.RemoveAt(i--); continue; }
                 c.BrakeK = (int)Math.Round(m.BrakeM / binM);
                 // With BinM = 2 the window starts 25 bins before the brake bin. WinStartK and
                 // ExitK can fall outside 0..n-1.
@@ -101,7 +103,7 @@ namespace LanreTia.Threshold.Core
         /// </summary>
         public static CornerMeasure Measure(Profile p, int minK, int peakK, int winStart, int winEnd, int exitK)
         {
-            var m = new CornerMeasure();
+            var m = new CornerMeasure { BrakeM = double.NaN };
             int n = p.N;
             double binM = p.P.BinM;
 

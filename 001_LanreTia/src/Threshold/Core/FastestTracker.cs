@@ -155,6 +155,8 @@ namespace LanreTia.Threshold.Core
             // old time, so a later slower lap can still replace it.
             if (found.Count == 0) return;                     // not enough bends yet
             Ref = p; RefProfile = pr; Corners = found; RefLapS = lap;
+            // The live lap starts over on the new corners; LiveCorners seals those already passed.
+            ThisLap = new List<CornerResult>(); _nextCorner = 0;
             RefCar = car; RefIsYou = (car == f.Player); RefName = f.Name != null ? (f.Name(car) ?? "") : "";
             if (RefName.Length == 0) RefName = "Car " + car;
             RefQuality = CornerMath.Quality(p);

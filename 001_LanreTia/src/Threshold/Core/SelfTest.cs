@@ -164,6 +164,8 @@ namespace LanreTia.Threshold.Core
         public static string LapText(double s)
         {
             if (s <= 0) return "-:--.---";
+            // Rounded as ToString rounds, but before the split, so 59.9996 reads 1:00.000.
+            s = (double)Math.Round((decimal)s, 3, MidpointRounding.AwayFromZero);
             // For example, 83.456 s gives m = 1 and rem = 23.456, which prints "1:23.456"; 65.2 s
             // prints "1:05.200".
             int m = (int)(s / 60.0); double rem = s - m * 60;
