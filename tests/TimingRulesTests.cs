@@ -130,16 +130,20 @@ namespace LanreTia.Tests
         public void DemoRacePitsOneCarAndTowsAnother()
         {
             var demo = new DemoSource(7, 12);
-            bool pitted = false, towed = false;
+            bool pitted = false;
+            int tows = 0, towed = -1;
             for (int i = 0; i < 1400; i++)
             {
                 var t = demo.Step(0.5);
                 pitted |= t.OnPitRoad.Any(x => x);
-                towed |= t.LapPct.Any(x => x < 0);
+                int c = Array.FindIndex(t.LapPct, x => x < 0);
+                if (c >= 0 && towed < 0) tows++;
+                if (c < 0 && towed >= 0) Assert.Equal(12, t.Position[towed]);   // rejoins a lap down
+                towed = c;
                 Assert.Equal(Enumerable.Range(1, 12), t.Position.OrderBy(x => x));
             }
             Assert.True(pitted);
-            Assert.True(towed);
+            Assert.Equal(1, tows);
         }
     }
 }

@@ -38,6 +38,7 @@ namespace LanreTia.SimHubTiming.Core
         private readonly double[] _dist;  // laps run (float)
         private readonly int _pitter, _towed;
         private double? _towUntil;
+        private bool _towDone;
         /// <summary>
         /// Each car, lap and sector time is drawn once, so a car keeps the same speed across all
         /// ticks inside one sector.
@@ -144,9 +145,9 @@ namespace LanreTia.SimHubTiming.Core
                 {
                     // While towed the car stays frozen, so others pass it in the ranking.
                     if (T < _towUntil.Value) continue;
-                    _towUntil = null;
-                    // Rejoins at 90 % of the next lap; 5.42 becomes 6.9.
-                    _dist[k] = Math.Floor(_dist[k]) + 1 + 0.9;
+                    _towUntil = null; _towDone = true;
+                    // Rejoins at 90 % of the lap before, a lap down; 5.42 becomes 4.9.
+                    _dist[k] = Math.Floor(_dist[k]) - 1 + 0.9;
                 }
                 double n = _dist[k], rem = dt;
                 // Time is spent in pieces, so a sector change partway through a tick uses the new
@@ -187,9 +188,9 @@ namespace LanreTia.SimHubTiming.Core
                     }
                 }
                 _dist[k] = n;
-                // Fires once. After the tow the car is at lap index 6 or later and can't re-enter
-                // 5.40–5.45. At about 0.011 lap per second, one tick can't jump that 0.05 window.
-                if (k == _towed && !_towUntil.HasValue && n > 5.4 && n < 5.45)
+                // Fires once, though the car passes 5.40–5.45 again after the tow. At about 0.011
+                // lap per second, one tick can't jump that 0.05 window.
+                if (k == _towed && !_towDone && !_towUntil.HasValue && n > 5.4 && n < 5.45)
                     _towUntil = T + 20.0;
             }
 

@@ -184,8 +184,8 @@ namespace LanreTia.SimHubTiming.Core
         public static string FmtTime(double? t)
         {
             if (t == null || t <= 0) return "—";
-            double x = t.Value;
-            // Example: 83.456 gives "1:23.456".
+            double x = (double)Math.Round((decimal)t.Value, 3, MidpointRounding.AwayFromZero);
+            // Example: 83.456 gives "1:23.456", and 119.9996 rounds first to "2:00.000".
             if (x >= 60) { int m = (int)Math.Floor(x / 60.0); return m + ":" + (x - 60 * m).ToString("00.000", Inv); }
             return x.ToString("0.000", Inv);
         }
