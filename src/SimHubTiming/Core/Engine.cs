@@ -107,7 +107,7 @@ namespace LanreTia.SimHubTiming.Core
                 add(p + "LastLapText", () => R()?.LastLap.Text);
                 add(p + "LastLapColor", () => R()?.LastLap.Color);
                 // Ten sector slots are always published; slots past the car's sectors read null.
-                for (int s = 0; s < 10; s++)
+                for (int s = 0; s < TimingEngine.MaxSectors; s++)
                 {
                     int si = s;
                     add(p + "S" + (si + 1) + "Text", () => { var r = R(); return r != null && si < r.Sectors.Length ? r.Sectors[si].Text : null; });
@@ -137,7 +137,7 @@ namespace LanreTia.SimHubTiming.Core
 
         private static void AddSectors(Action<string, Func<object>> add, string p, Func<RowView> R, bool textToo = true)
         {
-            for (int s = 0; s < 10; s++)
+            for (int s = 0; s < TimingEngine.MaxSectors; s++)
             {
                 int si = s;
                 string name = p + "S" + (si + 1);

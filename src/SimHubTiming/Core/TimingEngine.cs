@@ -19,14 +19,14 @@ namespace LanreTia.SimHubTiming.Core
     /// <summary>
     /// Defaults to a dimmed empty cell.
     /// </summary>
-    public class Cell { public string Text = ""; public string Color = "#FF8A9099"; }
+    public class Cell { public string Text = ""; public string Color = Colors.Dim; }
 
     public class RowView
     {
         public bool HasCar, IsYou;
         public double? LastLapSeconds;
-        public string Role = "", RoleText = "", RoleColor = "#FFE8EAED";
-        public string Position = "", Number = "", Name = "", NameColor = "#FFE8EAED";
+        public string Role = "", RoleText = "", RoleColor = Colors.Fg;
+        public string Position = "", Number = "", Name = "", NameColor = Colors.Fg;
         public Cell Gap = new Cell();
         public Cell[] Sectors = new Cell[0];
         public double?[] SectorDelta = new double?[0];   // seconds vs you, signed (+ you're slower); null = no data

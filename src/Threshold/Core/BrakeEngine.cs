@@ -7,10 +7,6 @@ namespace LanreTia.Threshold.Core
     /// zone of the reference lap.
     public class BrakeEngine
     {
-        /// <summary>
-        /// CoachView allocates its trace arrays with a literal 48 entries, so this count must stay
-        /// equal to that length.
-        /// </summary>
         public const int TraceN = 48;
         public const int MaxZones = 12;
 
@@ -64,7 +60,7 @@ namespace LanreTia.Threshold.Core
         /// <summary>
         /// A lap is 1000 bins of 0.1% each: pct 0.4567 gives bin 456, and pct 1.0 clamps to 999.
         /// </summary>
-        private static int Bin(double pct) { int i = (int)(pct * 1000.0); return i < 0 ? 0 : i > 999 ? 999 : i; }
+        private static int Bin(double pct) { int i = (int)(pct * LapRecord.Bins); return i < 0 ? 0 : i > LapRecord.Bins - 1 ? LapRecord.Bins - 1 : i; }
         private static double Lerp(double a, double b, double f) { return a + (b - a) * f; }
         /// <summary>
         /// Signed shortest difference around the lap, in (-0.5, 0.5]: Circ(0.02, 0.98) is 0.04, not
@@ -179,7 +175,7 @@ namespace LanreTia.Threshold.Core
             // 125 and 126, with times relative to lap start.
             for (int i = ia + 1; i <= ib; i++)
             {
-                double f = dpct > 1e-9 ? ((i / 1000.0) - a.Pct) / dpct : 1;
+                double f = dpct > 1e-9 ? (((double)i / LapRecord.Bins) - a.Pct) / dpct : 1;
                 if (f < 0) f = 0; if (f > 1) f = 1;
                 Set(i, Lerp(a.Brake, b.Brake, f), Lerp(a.Throttle, b.Throttle, f),
                     Lerp(a.SpeedKmh, b.SpeedKmh, f), Lerp(a.T, b.T, f) - _curStartT);
@@ -401,19 +397,19 @@ namespace LanreTia.Threshold.Core
         public void Judge(ZoneStats z)
         {
             // Checks run in priority order and the first match sets the verdict.
-            if (z.TimeOver95 >= S.OverPeakWarnS) { z.Verdict = "OVER-PEAK"; z.VerdictColor = "#FFFF4D4D"; return; }
+            if (z.TimeOver95 >= S.OverPeakWarnS) { z.Verdict = "OVER-PEAK"; z.VerdictColor = Colors.Red; return; }
             if (z.PeakPct < S.SoftPeakPct && z.EntryKmh >= S.SoftPeakMinEntryKmh)
-            { z.Verdict = "SOFT PEAK"; z.VerdictColor = "#FFFFB02E"; return; }
+            { z.Verdict = "SOFT PEAK"; z.VerdictColor = Colors.Amber; return; }
             if (z.PointDeltaM != null && z.MinKmhDelta != null)
             {
                 if (z.PointDeltaM < -S.PointToleranceM && z.MinKmhDelta < -2)
-                { z.Verdict = "EARLY BRAKE"; z.VerdictColor = "#FFFFB02E"; return; }
+                { z.Verdict = "EARLY BRAKE"; z.VerdictColor = Colors.Amber; return; }
                 if (z.PointDeltaM > S.PointToleranceM && z.MinKmhDelta < -3)
-                { z.Verdict = "OVERSHOT"; z.VerdictColor = "#FFFF4D4D"; return; }
+                { z.Verdict = "OVERSHOT"; z.VerdictColor = Colors.Red; return; }
             }
             // Last on the list so a costly point error still outranks a quick release.
-            if (z.ReleaseS < S.SnapReleaseS && z.PeakPct >= 80) { z.Verdict = "SNAP RELEASE"; z.VerdictColor = "#FFFFB02E"; return; }
-            z.Verdict = "CLEAN"; z.VerdictColor = "#FF36D67E";
+            if (z.ReleaseS < S.SnapReleaseS && z.PeakPct >= 80) { z.Verdict = "SNAP RELEASE"; z.VerdictColor = Colors.Amber; return; }
+            z.Verdict = "CLEAN"; z.VerdictColor = Colors.Green;
         }
 
         /// <summary>
@@ -548,9 +544,9 @@ namespace LanreTia.Threshold.Core
     public class CoachView
     {
         /// <summary>
-        /// The length 48 must equal BrakeEngine.TraceN; -1 marks an empty column.
+        /// -1 marks an empty column.
         /// </summary>
-        private static float[] Fill() { var a = new float[48]; for (int i = 0; i < a.Length; i++) a[i] = -1; return a; }
+        private static float[] Fill() { var a = new float[BrakeEngine.TraceN]; for (int i = 0; i < a.Length; i++) a[i] = -1; return a; }
         public bool Active;
         public bool HasBest;
         public double BestLapS;

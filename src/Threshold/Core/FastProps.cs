@@ -4,7 +4,7 @@ using System.Globalization;
 namespace LanreTia.Threshold.Core
 {
     /// <summary>
-    /// FAST STANDING properties: each corner compared with the session's fastest lap.
+    /// VS FASTEST properties: each corner compared with the session's fastest lap.
     /// Every <c>Fast.*</c> property exists even without data or licence: then
     /// Has is false and the rows are empty.
     /// </summary>
@@ -31,17 +31,17 @@ namespace LanreTia.Threshold.Core
         /// Negative means time gained. Gains of at least 0.01 s are green, losses of at least 0.01
         /// s are red, and anything in between is grey.
         /// </summary>
-        static string TimeColor(double d) => d <= -0.01 ? "#FF36D67E" : d >= 0.01 ? "#FFFF4D4D" : "#FF8A9099";
+        static string TimeColor(double d) => d <= -0.01 ? Colors.Green : d >= 0.01 ? Colors.Red : Colors.Dim;
         /// <summary>
         /// Every positive delta is green, as is anything down to -0.5. At -2 or below it is red,
         /// and between those it is amber.
         /// </summary>
-        static string SpeedColor(double d) => d >= -0.5 ? "#FF36D67E" : d <= -2 ? "#FFFF4D4D" : "#FFFFB02E";
+        static string SpeedColor(double d) => d >= -0.5 ? Colors.Green : d <= -2 ? Colors.Red : Colors.Amber;
         /// <summary>
         /// Green within ±5 m and amber beyond that, in either direction. This matches the ±5 m
         /// "about the same" band in Fast.Last.BrakeSub.
         /// </summary>
-        static string PointColor(double d) => Math.Abs(d) <= 5 ? "#FF36D67E" : "#FFFFB02E";
+        static string PointColor(double d) => Math.Abs(d) <= 5 ? Colors.Green : Colors.Amber;
         /// <summary>
         /// Rejects both NaN and ±infinity. The exit and time deltas are checked with this before
         /// they are shown.
@@ -64,7 +64,7 @@ namespace LanreTia.Threshold.Core
             // Only shown once you have a lap time above zero. For example, 92.345 − 91.900 gives
             // "+0.445".
             add("Fast.Gap", () => (V().Has && V().YourLapS > 0) ? Signed(V().YourLapS - V().RefLapS, 3) : "");
-            add("Fast.GapColor", () => (V().Has && V().YourLapS > 0) ? TimeColor(V().YourLapS - V().RefLapS) : "#FFE8EAED");
+            add("Fast.GapColor", () => (V().Has && V().YourLapS > 0) ? TimeColor(V().YourLapS - V().RefLapS) : Colors.Fg);
             add("Fast.Title", () => !V().Has ? "VS FASTEST"
                 : (V().RefIsYou ? "VS FASTEST · you are the fastest in your class"
                                 : "VS FASTEST · " + V().RefName + " " + PropertyTable.LapText(V().RefLapS)));
@@ -73,10 +73,10 @@ namespace LanreTia.Threshold.Core
             add("Fast.QualityText", () => !V().Has ? "" : (V().RefIsYou ? "Reference is your own lap"
                                                        : (V().Reliable ? "Their speed is worked out from position: brake points about ±8 m"
                                                                        : "Rough position data: corner times only")));
-            add("Fast.QualityColor", () => !V().Has ? "#FF8A9099" : (V().Reliable ? "#FF8A9099" : "#FFFFB02E"));
+            add("Fast.QualityColor", () => !V().Has ? Colors.Dim : (V().Reliable ? Colors.Dim : Colors.Amber));
 
-            // 12 rows, empty rows hidden (FAST STANDING)
-            for (int slot = 0; slot < 12; slot++)
+            // 12 rows, empty rows hidden (VS FASTEST)
+            for (int slot = 0; slot < FastView.MaxRows; slot++)
             {
                 // The slot is copied so that each closure captures its own index. Slot 3 gets the
                 // prefix "Fast.Row.03." and the label "T4".
@@ -93,13 +93,13 @@ namespace LanreTia.Threshold.Core
                 // The brake, min and exit columns need a clean corner and reliable position data.
                 // The time column (below) needs only a finite time.
                 add(pre + "Brake",   () => { var r = R(); return (r != null && r.Ok && Rel()) ? Signed(r.BrakeDeltaM, 0) + " m" : "--"; });
-                add(pre + "BrakeColor", () => { var r = R(); return (r != null && r.Ok && Rel()) ? PointColor(r.BrakeDeltaM) : "#FF8A9099"; });
+                add(pre + "BrakeColor", () => { var r = R(); return (r != null && r.Ok && Rel()) ? PointColor(r.BrakeDeltaM) : Colors.Dim; });
                 add(pre + "Min",     () => { var r = R(); return (r != null && r.Ok && Rel()) ? Signed(r.MinDeltaKmh, 0) : "--"; });
-                add(pre + "MinColor",() => { var r = R(); return (r != null && r.Ok && Rel()) ? SpeedColor(r.MinDeltaKmh) : "#FF8A9099"; });
+                add(pre + "MinColor",() => { var r = R(); return (r != null && r.Ok && Rel()) ? SpeedColor(r.MinDeltaKmh) : Colors.Dim; });
                 add(pre + "Exit",    () => { var r = R(); return (r != null && r.Ok && Rel() && Ok(r.ExitDeltaKmh)) ? Signed(r.ExitDeltaKmh, 0) : "--"; });
-                add(pre + "ExitColor", () => { var r = R(); return (r != null && r.Ok && Rel() && Ok(r.ExitDeltaKmh)) ? SpeedColor(r.ExitDeltaKmh) : "#FF8A9099"; });
+                add(pre + "ExitColor", () => { var r = R(); return (r != null && r.Ok && Rel() && Ok(r.ExitDeltaKmh)) ? SpeedColor(r.ExitDeltaKmh) : Colors.Dim; });
                 add(pre + "Time",    () => { var r = R(); return (r != null && Ok(r.TimeDeltaS)) ? Signed(r.TimeDeltaS, 2) : "--"; });
-                add(pre + "TimeColor", () => { var r = R(); return (r != null && Ok(r.TimeDeltaS)) ? TimeColor(r.TimeDeltaS) : "#FF8A9099"; });
+                add(pre + "TimeColor", () => { var r = R(); return (r != null && Ok(r.TimeDeltaS)) ? TimeColor(r.TimeDeltaS) : Colors.Dim; });
             }
 
             // LAST CORNER VS FASTEST
@@ -107,17 +107,17 @@ namespace LanreTia.Threshold.Core
             add("Fast.Last.Label", () => V().LastLabel);
             add("Fast.Last.Title", () => Z() == null ? "LAST CORNER VS FASTEST" : "LAST CORNER VS FASTEST · " + V().LastLabel);
             add("Fast.Last.Time", () => (Z() == null || !Ok(Z().TimeDeltaS)) ? "--" : Signed(Z().TimeDeltaS, 2) + " s");
-            add("Fast.Last.TimeColor", () => (Z() == null || !Ok(Z().TimeDeltaS)) ? "#FFE8EAED" : TimeColor(Z().TimeDeltaS));
+            add("Fast.Last.TimeColor", () => (Z() == null || !Ok(Z().TimeDeltaS)) ? Colors.Fg : TimeColor(Z().TimeDeltaS));
             add("Fast.Last.TimeSub", () => { var z = Z(); if (z == null || !Ok(z.TimeDeltaS)) return "";
                 return Math.Abs(z.TimeDeltaS) < 0.01 ? "same as the fastest" : (z.TimeDeltaS > 0 ? "lost through the corner" : "gained through the corner"); });
             add("Fast.Last.Brake", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? Signed(z.BrakeDeltaM, 0) + " m" : "--"; });
             add("Fast.Last.BrakeSub", () => { var z = Z(); if (z == null || !z.Ok || !V().Reliable) return "";
                 return Math.Abs(z.BrakeDeltaM) <= 5 ? "about the same" : (z.BrakeDeltaM < 0 ? "you brake earlier" : "you brake later"); });
-            add("Fast.Last.BrakeColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? PointColor(z.BrakeDeltaM) : "#FFE8EAED"; });
+            add("Fast.Last.BrakeColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? PointColor(z.BrakeDeltaM) : Colors.Fg; });
             add("Fast.Last.Min", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? Signed(z.MinDeltaKmh, 0) + " km/h" : "--"; });
             add("Fast.Last.MinSub", () => { var z = Z(); if (z == null || !z.Ok || !V().Reliable) return "";
                 return "slowest point: you " + z.You.MinKmh.ToString("0", IC) + ", fastest " + z.Ref.MinKmh.ToString("0", IC); });
-            add("Fast.Last.MinColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? SpeedColor(z.MinDeltaKmh) : "#FFE8EAED"; });
+            add("Fast.Last.MinColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? SpeedColor(z.MinDeltaKmh) : Colors.Fg; });
             // Rounded to the nearest 5 m. Math.Round rounds halves to even, so 12 m gives "+10 m",
             // 13 m gives "+15 m", and 12.5 m gives "+10 m".
             add("Fast.Last.Pickup", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? Signed(Math.Round(z.PickupDeltaM / 5) * 5, 0) + " m" : "--"; });
@@ -127,8 +127,8 @@ namespace LanreTia.Threshold.Core
                      : (z.PickupDeltaM > 0 ? "you start speeding up later" : "you start speeding up earlier"); });
             add("Fast.Last.Exit", () => { var z = Z(); return (z != null && z.Ok && V().Reliable && Ok(z.ExitDeltaKmh)) ? Signed(z.ExitDeltaKmh, 0) + " km/h" : "--"; });
             // the window after the point
-            add("Fast.Last.ExitSub", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? 150.0.ToString("0", IC) + " m after their slowest point" : ""; });
-            add("Fast.Last.ExitColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable && Ok(z.ExitDeltaKmh)) ? SpeedColor(z.ExitDeltaKmh) : "#FFE8EAED"; });
+            add("Fast.Last.ExitSub", () => { var z = Z(); return (z != null && z.Ok && V().Reliable) ? CornerMath.ExitM.ToString("0", IC) + " m after their slowest point" : ""; });
+            add("Fast.Last.ExitColor", () => { var z = Z(); return (z != null && z.Ok && V().Reliable && Ok(z.ExitDeltaKmh)) ? SpeedColor(z.ExitDeltaKmh) : Colors.Fg; });
             add("Fast.Last.Advice", () => Advice(Z(), V()));
 
             // SPEED THROUGH THE CORNER
@@ -137,9 +137,8 @@ namespace LanreTia.Threshold.Core
                 : (V().LastLabel + (V().Reliable ? " · SPEED: YOU vs FASTEST" : " · YOUR SPEED (fastest car hidden: rough data)")));
             add("Fast.Trace.MaxText", () => V().TraceMax > V().TraceMin ? V().TraceMax.ToString("0", IC) + " km/h" : "");
             add("Fast.Trace.MinText", () => V().TraceMax > V().TraceMin ? V().TraceMin.ToString("0", IC) + " km/h" : "");
-            // 48 points per line. TraceYou and TraceRef must each hold at least 48 entries, or
-            // these getters throw.
-            for (int s = 0; s < 48; s++)
+            // CornerResult.TraceN points per line, as many as TraceYou and TraceRef hold.
+            for (int s = 0; s < CornerResult.TraceN; s++)
             {
                 int b = s; string pre = "Fast.Trace." + b.ToString("00");
                 add(pre + ".You", () => V().TraceYou[b]);

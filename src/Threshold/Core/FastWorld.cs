@@ -53,7 +53,7 @@ namespace LanreTia.Threshold.Core
     }
 
     /// <summary>
-    /// FAST STANDING test: me (You) on the road + a synthetic fastest driver with
+    /// VS FASTEST test: me (You) on the road + a synthetic fastest driver with
     /// their own brake, apex and throttle points, seen through a simulated network.
     /// </summary>
     public class FastWorld

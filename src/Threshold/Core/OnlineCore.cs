@@ -31,7 +31,7 @@ namespace LanreTia.Threshold.Core
         public int RefIndex = -1;   // matching zone of the reference lap
         public int Order;
         public string Verdict = "";
-        public string VerdictColor = "#FF3A414B";
+        public string VerdictColor = Colors.Off;
 
         public double StartPct, EndPct;
         public double PeakPct;

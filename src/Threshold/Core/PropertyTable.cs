@@ -11,13 +11,13 @@ namespace LanreTia.Threshold.Core
         /// These fix how many row and trace properties are registered; the trace arrays are indexed
         /// up to TraceN - 1.
         /// </summary>
-        const int MaxRows = 12, TraceN = 48;
+        const int MaxRows = BrakeEngine.MaxZones, TraceN = BrakeEngine.TraceN;
 
         /// <summary>
         /// Negative deltas (faster) are green and positive ones red. Anything within ±0.005 is
         /// grey, since it would print as 0.00.
         /// </summary>
-        static string DColor(double d) { return d <= -0.005 ? "#FF36D67E" : d >= 0.005 ? "#FFFF4D4D" : "#FF8A9099"; }
+        static string DColor(double d) { return d <= -0.005 ? Colors.Green : d >= 0.005 ? Colors.Red : Colors.Dim; }
         static string F(double v, string fmt) { return v.ToString(fmt, IC); }
         static string Signed(double v, string fmt)
         {
@@ -75,7 +75,7 @@ namespace LanreTia.Threshold.Core
             add("Last.Peak", () => (object)(Z() == null ? 0d : Math.Round(Z().PeakPct)));
             add("Last.PeakText", () => Z() == null ? "--" : F(Z().PeakPct, "0") + "%");
             add("Last.PeakSub", () => { ZoneStats z = Z(); return z == null ? "" : F(z.TimeOver95, "0.00") + " s over " + F(hub.E.S.OverPeakPct, "0") + "%"; });
-            add("Last.PeakSubColor", () => { ZoneStats z = Z(); return z != null && z.TimeOver95 >= hub.E.S.OverPeakWarnS ? "#FFFF4D4D" : "#FF8A9099"; });
+            add("Last.PeakSubColor", () => { ZoneStats z = Z(); return z != null && z.TimeOver95 >= hub.E.S.OverPeakWarnS ? Colors.Red : Colors.Dim; });
             add("Last.Over90Text", () => Z() == null ? "--" : F(Z().TimeOver90, "0.00") + " s");
             add("Last.ReleaseText", () => Z() == null ? "--" : F(Z().ReleaseS, "0.00") + " s");
             add("Last.ReleaseSub", () => { ZoneStats z = Z(); if (z == null || !Pro() || !z.ReleaseDeltaS.HasValue) return "";
@@ -84,18 +84,18 @@ namespace LanreTia.Threshold.Core
             add("Last.MinKmhText", () => Z() == null ? "--" : F(Z().MinKmh, "0") + " km/h");
             add("Last.MinKmhSub", () => { ZoneStats z = Z(); return z == null || !Pro() || z.MinKmhDelta == null ? "" : Signed(Math.Round(z.MinKmhDelta.Value), "0") + " vs best"; });
             // Red only when more than 0.5 km/h slower than best.
-            add("Last.MinKmhSubColor", () => { ZoneStats z = Z(); return z == null || z.MinKmhDelta == null ? "#FF8A9099" : (z.MinKmhDelta.Value < -0.5 ? "#FFFF4D4D" : "#FF36D67E"); });
+            add("Last.MinKmhSubColor", () => { ZoneStats z = Z(); return z == null || z.MinKmhDelta == null ? Colors.Dim : (z.MinKmhDelta.Value < -0.5 ? Colors.Red : Colors.Green); });
             add("Last.EntryKmhText", () => Z() == null ? "--" : F(Z().EntryKmh, "0") + " km/h");
             // The free version shows absolute position, StartPct times track length; 0.25 on a
             // 3200 m track gives "800 m". A track length of 100 m or less counts as unknown.
             add("Last.PointText", () => { ZoneStats z = Z(); if (z == null) return "--"; if (Pro() && z.PointDeltaM.HasValue) return Signed(Math.Round(z.PointDeltaM.Value), "0") + " m"; return F(z.StartPct * (hub.E.TrackLengthM > 100 ? hub.E.TrackLengthM : 0), "0") + " m"; });
             // Within 1 m reads as "same as best"; a positive delta means braking later.
             add("Last.PointSub", () => { ZoneStats z = Z(); if (z == null) return ""; if (Pro() && z.PointDeltaM.HasValue) { double d = z.PointDeltaM.Value; return Math.Abs(d) < 1 ? "same as best" : ((d > 0 ? "later" : "earlier") + " than best"); } return hub.E.TrackLengthM > 100 ? "lap distance" : ""; });
-            add("Last.PointSubColor", () => { ZoneStats z = Z(); return z == null || !z.PointDeltaM.HasValue || !Pro() ? "#FF8A9099" : (Math.Abs(z.PointDeltaM.Value) <= hub.E.S.PointToleranceM ? "#FF36D67E" : "#FFFFB02E"); });
+            add("Last.PointSubColor", () => { ZoneStats z = Z(); return z == null || !z.PointDeltaM.HasValue || !Pro() ? Colors.Dim : (Math.Abs(z.PointDeltaM.Value) <= hub.E.S.PointToleranceM ? Colors.Green : Colors.Amber); });
             add("Last.TimeText", () => { ZoneStats z = Z(); return z == null || !Pro() || !z.TimeDeltaS.HasValue ? "" : Signed(z.TimeDeltaS.Value, "0.00") + " s"; });
-            add("Last.TimeColor", () => { ZoneStats z = Z(); return z == null || !z.TimeDeltaS.HasValue ? "#FFE8EAED" : DColor(z.TimeDeltaS.Value); });
+            add("Last.TimeColor", () => { ZoneStats z = Z(); return z == null || !z.TimeDeltaS.HasValue ? Colors.Fg : DColor(z.TimeDeltaS.Value); });
             add("Last.Verdict", () => Z() == null ? "" : Z().Verdict);
-            add("Last.VerdictColor", () => Z() == null ? "#FF3A414B" : Z().VerdictColor);
+            add("Last.VerdictColor", () => Z() == null ? Colors.Off : Z().VerdictColor);
             add("Last.Advice", () => Advice(Z()));
 
             // One row of properties per zone of the lap, up to a fixed number of rows.
@@ -114,9 +114,9 @@ namespace LanreTia.Threshold.Core
                 add(k + "Peak", () => { ZoneStats z = R(); return z == null || z.PeakPct < 0 ? "--" : F(z.PeakPct, "0") + "%"; });
                 add(k + "MinKmh", () => { ZoneStats z = R(); return z == null || z.PeakPct < 0 ? "--" : F(z.MinKmh, "0"); });
                 add(k + "Delta", () => { ZoneStats z = R(); return z == null || !Pro() || !z.TimeDeltaS.HasValue ? "" : Signed(z.TimeDeltaS.Value, "0.00"); });
-                add(k + "DeltaColor", () => { ZoneStats z = R(); return z == null || !z.TimeDeltaS.HasValue ? "#FFE8EAED" : DColor(z.TimeDeltaS.Value); });
+                add(k + "DeltaColor", () => { ZoneStats z = R(); return z == null || !z.TimeDeltaS.HasValue ? Colors.Fg : DColor(z.TimeDeltaS.Value); });
                 add(k + "Verdict", () => { ZoneStats z = R(); return z == null ? "" : z.Verdict; });
-                add(k + "VerdictColor", () => { ZoneStats z = R(); return z == null || z.Verdict == "" ? "#FF3A414B" : z.VerdictColor; });
+                add(k + "VerdictColor", () => { ZoneStats z = R(); return z == null || z.Verdict == "" ? Colors.Off : z.VerdictColor; });
                 // Reference comparison: only the row holding the same object as LastZone is
                 // marked.
                 add(k + "IsLast", () => { ZoneStats z = R(); return z != null && z == V().LastZone; });
