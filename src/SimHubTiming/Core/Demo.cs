@@ -284,7 +284,6 @@ namespace LanreTia.SimHubTiming.Core
         private int _driverCarIdx = -1;
         private string _track = "", _sessionType = "", _weekendKey = "";
         private double _estLap;
-        private object[] _sessions = new object[0];
         public string LastError = "";
 
         /// <summary>
@@ -414,7 +413,7 @@ namespace LanreTia.SimHubTiming.Core
                 // PlayerCarIdx from telemetry wins over the session's DriverCarIdx.
                 input.PlayerIdx = p >= 0 ? p : _driverCarIdx;
                 bool? onTrack = null;
-                if (TryTel(tel, "IsOnTrack", out var oot)) onTrack = (bool?)(D(oot, 0) != 0);
+                if (TryTel(tel, "IsOnTrack", out var oot)) onTrack = D(oot, 0) != 0;
                 // Being in the garage overrides IsOnTrack; null means neither channel was present.
                 if (TryTel(tel, "IsInGarage", out var igv) && D(igv, 0) != 0) onTrack = false;
                 input.PlayerOnTrack = onTrack;

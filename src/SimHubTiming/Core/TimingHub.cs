@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Threading;
-using LanreTia.SimHubTiming.Core;
 
 namespace LanreTia.SimHubTiming.Core
 {

@@ -492,7 +492,7 @@ namespace LanreTia.Threshold.Core
             {
                 centre = setFor.StartPct;
                 matched = MatchRef(setFor.StartPct);
-                v.TraceLabel = v.Active && (object)setFor == _z ? (v.ActiveLabel ?? "") : Label(setFor);
+                v.TraceLabel = v.Active && setFor == _z ? (v.ActiveLabel ?? "") : Label(setFor);
             }
             else if (v.HasBest && Best.Zones.Count > 0)
             {
@@ -518,10 +518,9 @@ namespace LanreTia.Threshold.Core
             if (matched != null) centre = Math.Min(centre, matched.StartPct);
             double trackM = Len;
             double start = centre - 25.0 / trackM;
-            var refZ = matched;
             // From start to the zone's end plus 40 m: an end 300 m past start gives 340 m. Without
             // an end, 200 m past the centre is used.
-            double spanM = Circ(refZ != null ? refZ.EndPct : (setFor != null && setFor.EndPct > 0 ? setFor.EndPct : centre + 200.0 / trackM), start) * trackM + 40;
+            double spanM = Circ(matched != null ? matched.EndPct : (setFor != null && setFor.EndPct > 0 ? setFor.EndPct : centre + 200.0 / trackM), start) * trackM + 40;
             if (spanM < 150) spanM = 150;
             if (spanM > 700) spanM = 700;
             double span = spanM / trackM;
@@ -532,9 +531,9 @@ namespace LanreTia.Threshold.Core
                 double pct = start + (col + 0.5) / TraceN * span;
                 // Wraps positions into [0,1): -0.003 becomes 0.997, which is bin 997.
                 int bin = Bin(pct - Math.Floor(pct));
-                v.TraceLive[col] = cas != null && cas.Filled[bin] ? (float)cas.Brake[bin] : -1;
-                v.TraceThr[col] = cas != null && cas.Filled[bin] ? (float)cas.Throttle[bin] : -1;
-                v.TraceBest[col] = Best != null && matched != null && Best.Filled[bin] ? (float)Best.Brake[bin] : -1;
+                v.TraceLive[col] = cas != null && cas.Filled[bin] ? cas.Brake[bin] : -1;
+                v.TraceThr[col] = cas != null && cas.Filled[bin] ? cas.Throttle[bin] : -1;
+                v.TraceBest[col] = Best != null && matched != null && Best.Filled[bin] ? Best.Brake[bin] : -1;
             }
         }
     }

@@ -49,19 +49,19 @@ namespace LanreTia.Threshold.Core
             Func<bool> Pro = () => hub.Pro;
             Func<ZoneStats> Z = () => V().LastZone;
 
-            add("Demo", () => (object)hub.DemoRunning);
-            add("Pro", () => (object)hub.Pro);
-            add("Licensed", () => (object)hub.License.Valid);
+            add("Demo", () => hub.DemoRunning);
+            add("Pro", () => hub.Pro);
+            add("Licensed", () => hub.License.Valid);
             add("LicenseText", () => hub.DemoRunning ? "DEMO DATA" : (hub.License.Valid ? hub.License.Display : "Free version · best-lap comparison needs a licence"));
             add("Status", () => hub.DemoRunning ? "DEMO DATA · synthetic F4-style laps" : hub.Status);
             add("Car", () => hub.DemoRunning ? "Demo F4" : hub.Car);
             add("Track", () => hub.DemoRunning ? "Demo Raceway" : hub.Track);
-            add("HasBest", () => (object)V().HasBest);
+            add("HasBest", () => V().HasBest);
             add("BestLap", () => V().HasBest ? LapText(V().BestLapS) : "-:--.---");
             add("LastLap", () => LapText(V().LastLapS));
-            add("ValidLaps", () => (object)V().ValidLaps);
-            add("Live.Brake", () => (object)Math.Round(V().LiveBrake, 1));
-            add("Zone.Active", () => (object)V().Active);
+            add("ValidLaps", () => V().ValidLaps);
+            add("Live.Brake", () => Math.Round(V().LiveBrake, 1));
+            add("Zone.Active", () => V().Active);
             add("Zone.Label", () => V().Active ? (V().ActiveLabel ?? "") : "");
             add("Header", () => { string c = hub.DemoRunning ? "Demo F4" : hub.Car, t = hub.DemoRunning ? "Demo Raceway" : hub.Track;
                 return (c.Length == 0 ? "" : c.Trim() + " · " + t) + (V().LapsCompleted > 0 ? " · " + V().ValidLaps + (V().ValidLaps == 1 ? " clean lap" : " clean laps") : ""); });
@@ -69,10 +69,10 @@ namespace LanreTia.Threshold.Core
 
             add("Last.Title", () => Z() == null ? "LAST ZONE" : "LAST ZONE · " + V().LastLabel);
             add("Trace.Title", () => { string tl = V().TraceLabel ?? ""; return (tl.Length > 0 ? tl + " · " : "") + "BRAKE TRACE" + (V().TraceHasBest && Pro() ? " VS YOUR BEST LAP" : ""); });
-            add("Zone.Peak", () => (object)(V().Active ? Math.Round(V().ActivePeak) : 0d));
-            add("Last.Has", () => (object)(Z() != null));
+            add("Zone.Peak", () => V().Active ? Math.Round(V().ActivePeak) : 0d);
+            add("Last.Has", () => Z() != null);
             add("Last.Label", () => V().LastLabel ?? "");
-            add("Last.Peak", () => (object)(Z() == null ? 0d : Math.Round(Z().PeakPct)));
+            add("Last.Peak", () => Z() == null ? 0d : Math.Round(Z().PeakPct));
             add("Last.PeakText", () => Z() == null ? "--" : F(Z().PeakPct, "0") + "%");
             add("Last.PeakSub", () => { ZoneStats z = Z(); return z == null ? "" : F(z.TimeOver95, "0.00") + " s over " + F(hub.E.S.OverPeakPct, "0") + "%"; });
             add("Last.PeakSubColor", () => { ZoneStats z = Z(); return z != null && z.TimeOver95 >= hub.E.S.OverPeakWarnS ? Colors.Red : Colors.Dim; });
@@ -107,7 +107,7 @@ namespace LanreTia.Threshold.Core
                 string k = "Row." + idx.ToString("00") + ".";
                 // Rows beyond the zones in the view read null and show as hidden and blank.
                 Func<ZoneStats> R = () => idx < V().Rows.Count ? V().Rows[idx] : null;
-                add(k + "Visible", () => (object)(R() != null));
+                add(k + "Visible", () => R() != null);
                 // Labels are 1-based. A zone with RefIndex 0 or above is labelled by that index,
                 // otherwise by its Order.
                 add(k + "Label", () => { ZoneStats z = R(); return z == null ? "" : "Z" + ((z.RefIndex >= 0 ? z.RefIndex : z.Order) + 1); });
@@ -124,7 +124,7 @@ namespace LanreTia.Threshold.Core
 
             // Brake trace: live, throttle and best-lap values at evenly spaced points.
             add("Trace.Label", () => V().TraceLabel ?? "");
-            add("Trace.HasBest", () => (object)(V().TraceHasBest && Pro()));
+            add("Trace.HasBest", () => V().TraceHasBest && Pro());
             add("Trace.SpanText", () => V().TraceSpanM > 0 ? F(V().TraceSpanM, "0") + " m" : "");
             for (int i = 0; i < TraceN; i++)
             {
@@ -132,10 +132,10 @@ namespace LanreTia.Threshold.Core
                 string k = "Trace." + idx.ToString("00");
                 // Negative live values show as 0, while throttle and best keep -1 as the no-value
                 // marker.
-                add(k + ".Live", () => { float v = V().TraceLive[idx]; return (object)(v < 0 ? 0d : Math.Round(v, 1)); });
-                add(k + ".Thr", () => { float v = V().TraceThr[idx]; return (object)(v < 0 ? -1d : Math.Round(v, 1)); });
+                add(k + ".Live", () => { float v = V().TraceLive[idx]; return v < 0 ? 0d : Math.Round(v, 1); });
+                add(k + ".Thr", () => { float v = V().TraceThr[idx]; return v < 0 ? -1d : Math.Round(v, 1); });
                 // The free version gets -1, the same as a missing best value.
-                add(k + ".Best", () => { if (!Pro()) return (object)(-1d); float v = V().TraceBest[idx]; return (object)(v < 0 ? -1d : Math.Round(v, 1)); });
+                add(k + ".Best", () => { if (!Pro()) return -1d; float v = V().TraceBest[idx]; return v < 0 ? -1d : Math.Round(v, 1); });
             }
 
             FastProps.AddTo(add, () => hub.FView);

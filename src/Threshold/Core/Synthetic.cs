@@ -233,7 +233,7 @@ namespace LanreTia.Threshold.Core
                     // Braking starts once the remaining distance drops to need minus OffsetM, so a
                     // positive OffsetM shortens the trigger distance and a negative one lengthens
                     // it.
-                    if (distToApex > 0 && distToApex <= need + _ch.OffsetM * -1 + 0) // start when the offset says
+                    if (distToApex > 0 && distToApex <= need - _ch.OffsetM) // start when the offset says
                     {
                         _phase = "ramp";
                         _phaseT = 0; _thr = 0;
