@@ -16,7 +16,7 @@ namespace LanreTia.Tests
         {
             var d = new SynthDriver(new SynthTrack(), 7);
             while (d.Lap < laps) h.Plugin.Hub.Tick(d.Step(1.0 / 60), "AssettoCorsa", "F4", "Synth Ring", 3200);
-            h.Plugin.Hub.E.RefreshView();
+            h.Plugin.Hub.ShownEngine.RefreshView();
         }
 
         [Fact]
@@ -24,7 +24,7 @@ namespace LanreTia.Tests
         {
             var h = new Host<ThresholdCoach>("{\"FastEnabled\":false,\"Coach\":{\"BrakeOnPct\":12}}");
             Assert.False(h.Plugin.Hub.Settings.FastEnabled);
-            Assert.Equal(12, h.Plugin.Hub.Live.S.BrakeOnPct);
+            Assert.Equal(12, h.Plugin.Hub.Live.Settings.BrakeOnPct);
             Assert.Equal(PropertyTable.Build(h.Plugin.Hub).Count, h.Pm.PropertyNames.Count());
             Assert.Equal(false, h["Fast.Has"]);
             Assert.Equal(false, h["Row.11.Visible"]);
@@ -61,7 +61,7 @@ namespace LanreTia.Tests
             Assert.Equal("Z6", h["Row.05.Label"]);
             Assert.Matches(@"^\d+%$", (string)h["Row.00.Peak"]);
             Assert.Contains((string)h["Last.Verdict"], new[] { "CLEAN", "OVER-PEAK", "SOFT PEAK", "SNAP RELEASE" });
-            Assert.Equal(PropertyTable.Advice(h.Plugin.Hub.E.View.LastZone), h["Last.Advice"]);
+            Assert.Equal(PropertyTable.Advice(h.Plugin.Hub.ShownEngine.View.LastZone), h["Last.Advice"]);
             Assert.EndsWith(" km/h", (string)h["Last.MinKmhText"]);
             Assert.EndsWith(" m", (string)h["Last.PointText"]);   // lap distance, not a delta
 

@@ -142,8 +142,8 @@ namespace LanreTia.SimHubTiming.Core
             // Only an already tracked car is touched; no entry is created here.
             if (pct < 0.0 || pct > 1.0 || double.IsNaN(pct))
             {
-                CarTiming none;
-                if (Cars.TryGetValue(idx, out none)) none.ForgetPosition();
+                CarTiming tracked;
+                if (Cars.TryGetValue(idx, out tracked)) tracked.ForgetPosition();
                 return;
             }
             var c = Car(idx);

@@ -10,7 +10,7 @@ namespace LanreTia.Threshold.Core
         public const int TraceN = 48;
         public const int MaxZones = 12;
 
-        public CoachSettings S = new CoachSettings();
+        public CoachSettings Settings = new CoachSettings();
         public double TrackLengthM;
         public System.Action<LapRecord> OnNewBest;
         /// Whether laps are judged against a prepared reference.
@@ -227,7 +227,7 @@ namespace LanreTia.Threshold.Core
         // ----- zone state machine -----
         private void StepZone(Sample p, Sample s, double dt, bool wrapped)
         {
-            double thr = S.BrakeOnPct;
+            double thr = Settings.BrakeOnPct;
             switch (_zs)
             {
                 case ZState.Idle:
@@ -267,8 +267,8 @@ namespace LanreTia.Threshold.Core
                         _relEndT = Lerp(p.T, s.T, (p.Brake - thr) / (p.Brake - s.Brake));
                     // The zone stops braking only after the brake stays below BrakeOffPct for
                     // BrakeOffHoldS without a break.
-                    if (s.Brake < S.BrakeOffPct) _offTimer += dt; else _offTimer = 0;
-                    if (_offTimer >= S.BrakeOffHoldS)
+                    if (s.Brake < Settings.BrakeOffPct) _offTimer += dt; else _offTimer = 0;
+                    if (_offTimer >= Settings.BrakeOffHoldS)
                     {
                         _endBrakeT = s.T - _offTimer;  // first sample below OffPct
                         _recStartT = s.T;
@@ -292,7 +292,7 @@ namespace LanreTia.Threshold.Core
                         _zs = ZState.Idle;
                         // Zones that are too light or too short are dropped without being
                         // recorded.
-                        if (_z.PeakPct >= S.MinPeakPct && _z.DurationS >= S.MinZoneS) Finalise(_z, s.T);
+                        if (_z.PeakPct >= Settings.MinPeakPct && _z.DurationS >= Settings.MinZoneS) Finalise(_z, s.T);
                     }
                     break;
             }
@@ -300,7 +300,7 @@ namespace LanreTia.Threshold.Core
         private void AddAbove(Sample p, Sample s, double dt)
         {
             _z.TimeOver90 += Portion(p.Brake, s.Brake, 90.0) * dt;
-            _z.TimeOver95 += Portion(p.Brake, s.Brake, S.OverPeakPct) * dt;
+            _z.TimeOver95 += Portion(p.Brake, s.Brake, Settings.OverPeakPct) * dt;
         }
         /// Fraction of one interval spent at or above a threshold, crossings
         /// interpolated linearly.
@@ -354,7 +354,7 @@ namespace LanreTia.Threshold.Core
             if (Best == null || !UseReference) return null;
             // The matching window is converted from metres to a lap fraction: 50 m on a 5000 m
             // track is 0.01.
-            double wPct = S.MatchWindowM / Len;
+            double wPct = Settings.MatchWindowM / Len;
             double bestD = double.MaxValue;
             ZoneStats mt = null;
             for (int i = 0; i < Best.Zones.Count; i++)
@@ -397,18 +397,18 @@ namespace LanreTia.Threshold.Core
         public void Judge(ZoneStats z)
         {
             // Checks run in priority order and the first match sets the verdict.
-            if (z.TimeOver95 >= S.OverPeakWarnS) { z.Verdict = "OVER-PEAK"; z.VerdictColor = Colors.Red; return; }
-            if (z.PeakPct < S.SoftPeakPct && z.EntryKmh >= S.SoftPeakMinEntryKmh)
+            if (z.TimeOver95 >= Settings.OverPeakWarnS) { z.Verdict = "OVER-PEAK"; z.VerdictColor = Colors.Red; return; }
+            if (z.PeakPct < Settings.SoftPeakPct && z.EntryKmh >= Settings.SoftPeakMinEntryKmh)
             { z.Verdict = "SOFT PEAK"; z.VerdictColor = Colors.Amber; return; }
             if (z.PointDeltaM != null && z.MinKmhDelta != null)
             {
-                if (z.PointDeltaM < -S.PointToleranceM && z.MinKmhDelta < -2)
+                if (z.PointDeltaM < -Settings.PointToleranceM && z.MinKmhDelta < -2)
                 { z.Verdict = "EARLY BRAKE"; z.VerdictColor = Colors.Amber; return; }
-                if (z.PointDeltaM > S.PointToleranceM && z.MinKmhDelta < -3)
+                if (z.PointDeltaM > Settings.PointToleranceM && z.MinKmhDelta < -3)
                 { z.Verdict = "OVERSHOT"; z.VerdictColor = Colors.Red; return; }
             }
             // Last on the list so a costly point error still outranks a quick release.
-            if (z.ReleaseS < S.SnapReleaseS && z.PeakPct >= 80) { z.Verdict = "SNAP RELEASE"; z.VerdictColor = Colors.Amber; return; }
+            if (z.ReleaseS < Settings.SnapReleaseS && z.PeakPct >= 80) { z.Verdict = "SNAP RELEASE"; z.VerdictColor = Colors.Amber; return; }
             z.Verdict = "CLEAN"; z.VerdictColor = Colors.Green;
         }
 
@@ -476,7 +476,7 @@ namespace LanreTia.Threshold.Core
         /// end, kept between 150 and 700 m long.
         private void BuildTrace(CoachView v)
         {
-            LapRecord cas = _cur;
+            LapRecord shownLap = _cur;
             ZoneStats setFor = null;
             ZoneStats matched = null;
             // The active zone is shown, otherwise the last finished zone for 4 s after it closed.
@@ -485,7 +485,7 @@ namespace LanreTia.Threshold.Core
             {
                 setFor = LastZone;
                 // That zone closed on the previous lap, so its samples live in Last.
-                if (_lastZoneInPrevLap) cas = Last ?? _cur;
+                if (_lastZoneInPrevLap) shownLap = Last ?? _cur;
             }
             double centre;
             if (setFor != null)
@@ -509,7 +509,7 @@ namespace LanreTia.Threshold.Core
                 centre = matched.StartPct;
                 v.TraceLabel = "Z" + (matched.RefIndex + 1) + " next";
                 // No live trace is drawn for an upcoming zone, only the reference.
-                cas = null;
+                shownLap = null;
             }
             else { v.TraceLabel = ""; return; }
 
@@ -531,8 +531,8 @@ namespace LanreTia.Threshold.Core
                 double pct = start + (col + 0.5) / TraceN * span;
                 // Wraps positions into [0,1): -0.003 becomes 0.997, which is bin 997.
                 int bin = Bin(pct - Math.Floor(pct));
-                v.TraceLive[col] = cas != null && cas.Filled[bin] ? cas.Brake[bin] : -1;
-                v.TraceThr[col] = cas != null && cas.Filled[bin] ? cas.Throttle[bin] : -1;
+                v.TraceLive[col] = shownLap != null && shownLap.Filled[bin] ? shownLap.Brake[bin] : -1;
+                v.TraceThr[col] = shownLap != null && shownLap.Filled[bin] ? shownLap.Throttle[bin] : -1;
                 v.TraceBest[col] = Best != null && matched != null && Best.Filled[bin] ? Best.Brake[bin] : -1;
             }
         }

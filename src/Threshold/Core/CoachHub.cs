@@ -47,7 +47,7 @@ namespace LanreTia.Threshold.Core
         /// <summary>
         /// While the demo runs, the synthetic field's tracker is shown in place of the live one.
         /// </summary>
-        public FastestTracker FT => DemoRunning && _demoFast != null ? _demoFast : Fast;
+        public FastestTracker ShownTracker => DemoRunning && _demoFast != null ? _demoFast : Fast;
         private FastestTracker _demoFast;
         private FastWorld _demoWorld;
         public FastView FView = new FastView();
@@ -55,7 +55,7 @@ namespace LanreTia.Threshold.Core
         /// Rebuilds the VS FASTEST view when the tracker or the licence state changed.
         public void RefreshFast(bool force = false)
         {
-            var t = FT;
+            var t = ShownTracker;
             // Nothing is rebuilt unless the tracker revision or the licence state changed; force
             // bypasses this check.
             if (!force && t.Revision == _fastRev && Pro == _fastPro) return;
@@ -98,13 +98,13 @@ namespace LanreTia.Threshold.Core
         public bool Pro => License.Valid || DemoRunning;
 
         /// The engine the panel should show: the demo while it runs.
-        public BrakeEngine E => DemoRunning && Demo != null ? Demo : Live;
+        public BrakeEngine ShownEngine => DemoRunning && Demo != null ? Demo : Live;
 
         public void Init(ILicenseProvider lic, BestLapStore store)
         {
             LicenseProvider = lic;
             Store = store;
-            Live.S = Settings.Coach;
+            Live.Settings = Settings.Coach;
             Live.OnNewBest = lap =>
             {
                 // Saving needs a valid licence and a known car. The demo engine never gets this
@@ -135,7 +135,7 @@ namespace LanreTia.Threshold.Core
             if (on)
             {
                 var track = new SynthTrack();
-                Demo = new BrakeEngine { S = Settings.Coach, TrackLengthM = track.LengthM, UseReference = true };
+                Demo = new BrakeEngine { Settings = Settings.Coach, TrackLengthM = track.LengthM, UseReference = true };
                 _demoDriver = new SynthDriver(track, 7);
                 // Run ahead so the panel opens with a reference rather than empty.
                 for (int i = 0; i < 9000; i++) Demo.Feed(_demoDriver.Step(1.0 / 60));

@@ -136,11 +136,11 @@ namespace LanreTia.Threshold.Core
             double pickupM = double.NaN;
             // The search uses its own 150 m range rather than exitK, so the first pass in Find
             // also finds a pickup.
-            int exitWly = minK + (int)Math.Round(ExitM / binM);   // generous fixed forward range for pickup search
-            double runMax = 0; for (int r = minK; r <= exitWly; r++) { double a = p.Aw(r); if (!double.IsNaN(a) && a > runMax) runMax = a; }
+            int pickupEndK = minK + (int)Math.Round(ExitM / binM);   // generous fixed forward range for pickup search
+            double runMax = 0; for (int r = minK; r <= pickupEndK; r++) { double a = p.Aw(r); if (!double.IsNaN(a) && a > runMax) runMax = a; }
             // For example, a running maximum of 5 m/s² gives the 1.5 floor, and 8 m/s² gives 2.4.
             double thr = Math.Max(PickupAcc, 0.3 * runMax);
-            for (int r = minK; r <= exitWly; r++)
+            for (int r = minK; r <= pickupEndK; r++)
             {
                 double a = p.Aw(r);
                 if (double.IsNaN(a) || a < thr) continue;

@@ -44,8 +44,8 @@ namespace LanreTia.Threshold.Core
         {
             var L = new List<KeyValuePair<string, Func<object>>>();
             Action<string, Func<object>> add = (n, f) => L.Add(new KeyValuePair<string, Func<object>>(n, f));
-            // Each property reads hub.E.View when evaluated, so it follows the current view.
-            Func<CoachView> V = () => hub.E.View;
+            // Each property reads hub.ShownEngine.View when evaluated, so it follows the current view.
+            Func<CoachView> V = () => hub.ShownEngine.View;
             Func<bool> Pro = () => hub.Pro;
             Func<ZoneStats> Z = () => V().LastZone;
 
@@ -74,8 +74,8 @@ namespace LanreTia.Threshold.Core
             add("Last.Label", () => V().LastLabel ?? "");
             add("Last.Peak", () => Z() == null ? 0d : Math.Round(Z().PeakPct));
             add("Last.PeakText", () => Z() == null ? "--" : F(Z().PeakPct, "0") + "%");
-            add("Last.PeakSub", () => { ZoneStats z = Z(); return z == null ? "" : F(z.TimeOver95, "0.00") + " s over " + F(hub.E.S.OverPeakPct, "0") + "%"; });
-            add("Last.PeakSubColor", () => { ZoneStats z = Z(); return z != null && z.TimeOver95 >= hub.E.S.OverPeakWarnS ? Colors.Red : Colors.Dim; });
+            add("Last.PeakSub", () => { ZoneStats z = Z(); return z == null ? "" : F(z.TimeOver95, "0.00") + " s over " + F(hub.ShownEngine.Settings.OverPeakPct, "0") + "%"; });
+            add("Last.PeakSubColor", () => { ZoneStats z = Z(); return z != null && z.TimeOver95 >= hub.ShownEngine.Settings.OverPeakWarnS ? Colors.Red : Colors.Dim; });
             add("Last.Over90Text", () => Z() == null ? "--" : F(Z().TimeOver90, "0.00") + " s");
             add("Last.ReleaseText", () => Z() == null ? "--" : F(Z().ReleaseS, "0.00") + " s");
             add("Last.ReleaseSub", () => { ZoneStats z = Z(); if (z == null || !Pro() || !z.ReleaseDeltaS.HasValue) return "";
@@ -88,10 +88,10 @@ namespace LanreTia.Threshold.Core
             add("Last.EntryKmhText", () => Z() == null ? "--" : F(Z().EntryKmh, "0") + " km/h");
             // The free version shows absolute position, StartPct times track length; 0.25 on a
             // 3200 m track gives "800 m". A track length of 100 m or less counts as unknown.
-            add("Last.PointText", () => { ZoneStats z = Z(); if (z == null) return "--"; if (Pro() && z.PointDeltaM.HasValue) return Signed(Math.Round(z.PointDeltaM.Value), "0") + " m"; return F(z.StartPct * (hub.E.TrackLengthM > 100 ? hub.E.TrackLengthM : 0), "0") + " m"; });
+            add("Last.PointText", () => { ZoneStats z = Z(); if (z == null) return "--"; if (Pro() && z.PointDeltaM.HasValue) return Signed(Math.Round(z.PointDeltaM.Value), "0") + " m"; return F(z.StartPct * (hub.ShownEngine.TrackLengthM > 100 ? hub.ShownEngine.TrackLengthM : 0), "0") + " m"; });
             // Within 1 m reads as "same as best"; a positive delta means braking later.
-            add("Last.PointSub", () => { ZoneStats z = Z(); if (z == null) return ""; if (Pro() && z.PointDeltaM.HasValue) { double d = z.PointDeltaM.Value; return Math.Abs(d) < 1 ? "same as best" : ((d > 0 ? "later" : "earlier") + " than best"); } return hub.E.TrackLengthM > 100 ? "lap distance" : ""; });
-            add("Last.PointSubColor", () => { ZoneStats z = Z(); return z == null || !z.PointDeltaM.HasValue || !Pro() ? Colors.Dim : (Math.Abs(z.PointDeltaM.Value) <= hub.E.S.PointToleranceM ? Colors.Green : Colors.Amber); });
+            add("Last.PointSub", () => { ZoneStats z = Z(); if (z == null) return ""; if (Pro() && z.PointDeltaM.HasValue) { double d = z.PointDeltaM.Value; return Math.Abs(d) < 1 ? "same as best" : ((d > 0 ? "later" : "earlier") + " than best"); } return hub.ShownEngine.TrackLengthM > 100 ? "lap distance" : ""; });
+            add("Last.PointSubColor", () => { ZoneStats z = Z(); return z == null || !z.PointDeltaM.HasValue || !Pro() ? Colors.Dim : (Math.Abs(z.PointDeltaM.Value) <= hub.ShownEngine.Settings.PointToleranceM ? Colors.Green : Colors.Amber); });
             add("Last.TimeText", () => { ZoneStats z = Z(); return z == null || !Pro() || !z.TimeDeltaS.HasValue ? "" : Signed(z.TimeDeltaS.Value, "0.00") + " s"; });
             add("Last.TimeColor", () => { ZoneStats z = Z(); return z == null || !z.TimeDeltaS.HasValue ? Colors.Fg : DColor(z.TimeDeltaS.Value); });
             add("Last.Verdict", () => Z() == null ? "" : Z().Verdict);

@@ -210,10 +210,10 @@ namespace LanreTia.Threshold.Core
         public Sample Step(double dt)
         {
             T += dt;
-            SynthCorner l = Track.Corners[_corner];
+            SynthCorner corner = Track.Corners[_corner];
             if (_ch == null && _phase == "free") _ch = Choose != null ? Choose(_lap, _corner) : Default();
-            double apex = l.ApexKmh / 3.6 * (_ch != null ? _ch.ApexScale : 1);
-            double distToApex = l.ApexM - _s;
+            double apex = corner.ApexKmh / 3.6 * (_ch != null ? _ch.ApexScale : 1);
+            double distToApex = corner.ApexM - _s;
             // Wraps distances across the start line. For example, an apex at 470 m seen from 3100
             // m gives -2630, which becomes 570.
             if (distToApex < -Track.LengthM / 2) distToApex += Track.LengthM;
@@ -277,11 +277,11 @@ namespace LanreTia.Threshold.Core
             _over95T = _brake > 95 ? _over95T + dt : 0;
             // Holding over 95% for more than 0.2 s cuts braking force to 70%.
             if (_over95T > 0.2) brakeDecel *= 0.70;
-            // Despite the name, this is net acceleration: throttle thrust falls with speed, a drag
+            // Net acceleration: throttle thrust falls with speed, a drag
             // term applies only off throttle, and braking subtracts.
-            double thrDecel = (_thr / 100.0) * Math.Max(0, 8.5 - 0.0017 * drag) - 0.0004 * drag * (_thr <= 0 ? 1 : 0) - brakeDecel;
+            double netAccel = (_thr / 100.0) * Math.Max(0, 8.5 - 0.0017 * drag) - 0.0004 * drag * (_thr <= 0 ? 1 : 0) - brakeDecel;
             // Speed never drops below 8 m/s.
-            _v = Math.Max(8, _v + thrDecel * dt);
+            _v = Math.Max(8, _v + netAccel * dt);
             // Still above apex speed past the apex while coasting: the excess is mirrored below
             // apex. An apex of 20 with a speed of 22 gives 19.4.
             if (_phase == "coast" && distToApex <= 0 && _v > apex) _v = apex - 0.3 * (_v - apex);
