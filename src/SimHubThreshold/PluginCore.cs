@@ -35,10 +35,7 @@ namespace LanreTia.SimHubThreshold
             Hub.Init(new OfflineKeyLicense(PublicKey.Value), new BestLapStore(bestLaps));
 
             foreach (var kv in PropertyTable.Build(Hub))
-            {
-                var getter = kv.Value;
-                this.AttachDelegate(kv.Key, () => getter());
-            }
+                this.AttachDelegate(kv.Key, kv.Value);
         }
 
         public void DataUpdate(PluginManager pluginManager, ref GameData data)

@@ -56,10 +56,7 @@ namespace LanreTia.SimHubTiming
             Hub.Settings = Settings.Timing ?? (Settings.Timing = new TimingSettings());
 
             foreach (var kv in PropertyTable.Build(Hub))
-            {
-                var getter = kv.Value;
-                this.AttachDelegate(kv.Key, () => getter());
-            }
+                this.AttachDelegate(kv.Key, kv.Value);
             Hub.SetDemo(Settings.DemoMode);
 
             Licence = new CwrLicence(5,

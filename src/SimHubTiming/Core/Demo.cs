@@ -149,13 +149,13 @@ namespace LanreTia.SimHubTiming.Core
                     // Rejoins at 90 % of the lap before, a lap down; 5.42 becomes 4.9.
                     _dist[k] = Math.Floor(_dist[k]) - 1 + 0.9;
                 }
-                double n = _dist[k], rem = dt;
+                double dist = _dist[k], rem = dt;
                 // Time is spent in pieces, so a sector change partway through a tick uses the new
                 // sector's speed.
                 while (rem > 1e-9)
                 {
-                    int lp = (int)Math.Floor(n);
-                    double frac = n - lp;
+                    int lp = (int)Math.Floor(dist);
+                    double frac = dist - lp;
                     int s = 0;
                     // Requires Sectors ascending and starting at 0.
                     for (int i = 0; i < Sectors.Length; i++) if (frac >= Sectors[i]) s = i;
@@ -164,12 +164,12 @@ namespace LanreTia.SimHubTiming.Core
                     double v = SecLen(s) / SectorTime(k, lp, s);
                     // Behind the line there is no real lap to time, so cars roll at plain base
                     // pace.
-                    if (n < 0) v = 1.0 / _base[k];
-                    double toB = (lp + nb - n) / v;
-                    if (toB > rem) { n += v * rem; rem = 0; continue; }
+                    if (dist < 0) v = 1.0 / _base[k];
+                    double toB = (lp + nb - dist) / v;
+                    if (toB > rem) { dist += v * rem; rem = 0; continue; }
                     // Nudged past the boundary so the next pass finds the new sector instead of a
                     // zero-length step.
-                    n = lp + nb + 1e-9;
+                    dist = lp + nb + 1e-9;
                     rem -= toB;
                     if (nb >= 1.0)
                     {
@@ -187,10 +187,10 @@ namespace LanreTia.SimHubTiming.Core
                         _lapStart[k] = finishT;
                     }
                 }
-                _dist[k] = n;
+                _dist[k] = dist;
                 // Fires once, though the car passes 5.40–5.45 again after the tow. At about 0.011
                 // lap per second, one tick can't jump that 0.05 window.
-                if (k == _towed && !_towDone && !_towUntil.HasValue && n > 5.4 && n < 5.45)
+                if (k == _towed && !_towDone && !_towUntil.HasValue && dist > 5.4 && dist < 5.45)
                     _towUntil = T + 20.0;
             }
 
@@ -241,7 +241,7 @@ namespace LanreTia.SimHubTiming.Core
 
             for (int c = 0; c < _n; c++)
             {
-                double nn = _dist[c];
+                double dist = _dist[c];
                 if (c == _towed && _towUntil.HasValue)
                 {
                     // -1 marks the towed car as off track.
@@ -250,15 +250,15 @@ namespace LanreTia.SimHubTiming.Core
                 }
                 else
                 {
-                    double frac = nn - Math.Floor(nn);
+                    double frac = dist - Math.Floor(dist);
                     input.LapPct[c] = frac;
-                    input.OnPitRoad[c] = InPit(c, (int)Math.Floor(nn), frac);
+                    input.OnPitRoad[c] = InPit(c, (int)Math.Floor(dist), frac);
                 }
                 // Lap in progress, 1-based; grid cars at floor -1 report 0.
-                input.Lap[c] = Math.Max(0, (int)Math.Floor(nn) + 1);
+                input.Lap[c] = Math.Max(0, (int)Math.Floor(dist) + 1);
                 // Uses car 0's pace for every car; Math.Max turns the towed car's -1 into 0.
                 input.EstTime[c] = Math.Max(0.0, input.LapPct[c]) * _base[0];
-                input.F2Time[c] = (leaderDist - nn) * avgBase;
+                input.F2Time[c] = (leaderDist - dist) * avgBase;
             }
             return input;
         }
